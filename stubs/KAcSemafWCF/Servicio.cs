@@ -34,6 +34,7 @@ namespace KAcSemafWCF
                 using (var comando = BaseDatos.CreateCommand())
                 {
                     comando.CommandText = sql;
+                    int antes = SQLitePCL.raw.sqlite3_total_changes(BaseDatos.Handle);
                     int posicion = 1;
                     foreach (var valor in valores)
                         comando.Parameters.AddWithValue("?" + posicion++, valor ?? DBNull.Value);
@@ -47,7 +48,7 @@ namespace KAcSemafWCF
                                 fila[columna] = lector.IsDBNull(columna) ? null : lector.GetValue(columna);
                             filas.Add(fila);
                         }
-                        cambiadas = lector.FieldCount > 0 ? -1 : lector.RecordsAffected;
+                        cambiadas = lector.FieldCount > 0 ? -1 : SQLitePCL.raw.sqlite3_total_changes(BaseDatos.Handle) - antes;
                         return filas;
                     }
                 }
