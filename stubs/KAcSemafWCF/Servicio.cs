@@ -105,7 +105,7 @@ namespace KAcSemafWCF
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             var tabla = Tabla(ProviderName);
-            var filas = CommandText == "" ? Ejecutar("SELECT * FROM " + tabla) : Ejecutar(CommandText, Params ?? new object[0], out _);
+            var filas = CommandText == "" ? Ejecutar("SELECT * FROM " + tabla) : Ejecutar(CommandText, Params ?? new object[0]);
             var devueltas = (Count == -1 ? filas : filas.Take(Count)).ToArray();
             RecsOut = devueltas.Length;
             return devueltas;
@@ -136,7 +136,7 @@ namespace KAcSemafWCF
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
             Tabla(ProviderName);
-            Ejecutar(CommandText, Params as object[] ?? new[] { Params }, out _);
+            Ejecutar(CommandText, Params as object[] ?? new[] { Params });
         }
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
