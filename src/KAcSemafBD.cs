@@ -35,8 +35,8 @@ namespace KAcSemafBD
     public class KAcSemaf : IKAcSemaf, Midas.IAppServer,IDisposable
     {
         /// <summary>
-        /// This is the WCF channel to the service. Set_Appserver replaces it on every connect and
-        /// reconnect, and Dispose closes or aborts it.
+        /// This is the WCF channel to the service. Set_Appserver aborts and replaces it on every
+        /// connect and reconnect, and Dispose closes or aborts it.
         /// </summary>
         private ServiceReference.IKAcSemafWCF com;
         /// <summary>
@@ -53,10 +53,11 @@ namespace KAcSemafBD
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         /// <summary>
-        /// After a dropped connection or a timeout, this reconnects, logs in again and sends the
-        /// same delta once more. The retry is not guarded, and an exception from it leaves the
-        /// method unwrapped, because sibling catch clauses do not handle exceptions thrown inside a
-        /// catch.
+        /// After a dropped connection or a timeout, this reconnects and logs in again. It sends the
+        /// same delta once more only when the channel was already faulted or never connected, so
+        /// the server cannot have applied it; otherwise it raises the inactivity message. The retry
+        /// is not guarded, and an exception from it leaves the method unwrapped, because sibling
+        /// catch clauses do not handle exceptions thrown inside a catch.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -75,23 +76,21 @@ namespace KAcSemafBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
                 InicializaServer();
+                if (!(ex is CommunicationObjectFaultedException || ex is EndpointNotFoundException))
+                    throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
                 var result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (result == null)
                     return DBNull.Value;
                 else
                     return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                var result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-                else
-                    return result;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -120,6 +119,8 @@ namespace KAcSemafBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = (new ValreviaDiscovery.ServiceWrapper<ServiceReference.IKAcSemafWCF>(valueA, valueB)).Channel;
             
         }
@@ -548,9 +549,10 @@ namespace KAcSemafBD
         }
 
         /// <summary>
-        /// This retries after a dropped connection or a timeout. It recasts pDataIN in each clause
-        /// because the variables from the try block are out of scope in the catch. Resending an SQL
-        /// request that the server may already have run is not guarded against.
+        /// This reconnects after a dropped connection or a timeout, but resends the request only when
+        /// the channel was already faulted or never connected, so the server cannot have run it;
+        /// otherwise it raises the inactivity message. It recasts pDataIN in the retry because the
+        /// variables from the try block are out of scope in the catch.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -566,9 +568,11 @@ namespace KAcSemafBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
                 InicializaServer();
+                if (!(ex is CommunicationObjectFaultedException || ex is EndpointNotFoundException))
+                    throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
                 object[] _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
                 var result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
@@ -576,14 +580,10 @@ namespace KAcSemafBD
                 return result;
 
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] _pDataIN = (object[])pDataIN;
-                object[] _pDataOUT;
-                var result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
-                pDataOUT = _pDataOUT;
-                return result;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using KAcSemafWCF;
 using Xunit;
 
@@ -29,6 +30,55 @@ namespace KAcSemafBD.Tests
         }
     }
 
+    /// <summary>
+    /// Passes each session's bytes on to the stand-in. Once Cortar is set, the stand-in's next reply
+    /// is dropped with both connections, after the stand-in has run the request.
+    /// </summary>
+    public class Intermediario
+    {
+        private readonly TcpListener escucha = new TcpListener(IPAddress.Loopback, 0);
+        public volatile bool Cortar;
+
+        public Intermediario(int puerto)
+        {
+            escucha.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var cliente = await escucha.AcceptTcpClientAsync();
+                    var servidor = new TcpClient("127.0.0.1", puerto);
+                    _ = Pasar(cliente, servidor, false);
+                    _ = Pasar(servidor, cliente, true);
+                }
+            });
+        }
+
+        public string Puerto
+        {
+            get { return ((IPEndPoint)escucha.LocalEndpoint).Port.ToString(); }
+        }
+
+        private async Task Pasar(TcpClient desde, TcpClient hacia, bool respuestas)
+        {
+            var bytes = new byte[65536];
+            try
+            {
+                int leidos;
+                while ((leidos = await desde.GetStream().ReadAsync(bytes)) > 0 && !(respuestas && Cortar))
+                    await hacia.GetStream().WriteAsync(bytes.AsMemory(0, leidos));
+            }
+            catch (Exception)
+            {
+                // The other direction closed both connections.
+            }
+            if (respuestas)
+                Cortar = false;
+            desde.Close();
+            hacia.Close();
+        }
+    }
+
     public class KAcSemafTests : IClassFixture<Fondo>
     {
         private static int tablas;
@@ -40,10 +90,10 @@ namespace KAcSemafBD.Tests
             this.fondo = fondo;
         }
 
-        private KAcSemaf Conectar()
+        private KAcSemaf Conectar(string puerto = null)
         {
             var semaf = new KAcSemaf();
-            semaf.Set_Appserver("localhost", fondo.Servidor.Puerto.ToString());
+            semaf.Set_Appserver("localhost", puerto ?? fondo.Servidor.Puerto.ToString());
             Assert.Equal(0, semaf.ProgramLogin(new object[] { "ana", "clave" }, out _, out _));
             return semaf;
         }
@@ -241,7 +291,20 @@ namespace KAcSemafBD.Tests
         }
 
         [Fact]
-        public void ProgramLogin_SinServidor_DevuelveCeroYElError()
+        public void SiSePierdeLaRespuesta_AS_ApplyUpdatesYEjecutarSQL_NoSeReenvian()
+        {
+            var intermediario = new Intermediario(fondo.Servidor.Puerto);
+            using var semaf = Conectar(intermediario.Puerto);
+            var tabla = Tabla(semaf);
+            intermediario.Cortar = true;
+            Assert.Throws<COMException>(() => semaf.AS_ApplyUpdates(tabla, new object[] { new object[] { 3, "tres" } }, 0, out _, ref owner));
+            intermediario.Cortar = true;
+            Assert.Throws<COMException>(() => semaf.EjecutarSQL(new object[] { "INSERT INTO " + tabla + " VALUES (4, 'cuatro')" }, out _, out _));
+            Assert.Equal(4, semaf.EjecutarSQL(new object[] { "SELECT * FROM " + tabla }, out _, out _));
+        }
+
+        [Fact]
+        public void ProgramLogin_SinServidor_DevuelveCeroYElError_YEjecutarSQLReconectaAlVolver()
         {
             var escucha = new TcpListener(IPAddress.Loopback, 0);
             escucha.Start();
@@ -251,6 +314,9 @@ namespace KAcSemafBD.Tests
             semaf.Set_Appserver("localhost", puerto);
             Assert.Equal(0, semaf.ProgramLogin(new object[] { "ana", "clave" }, out _, out var error));
             Assert.Contains(puerto, error);
+            var servidor = new Servidor(int.Parse(puerto));
+            Assert.Equal(0, semaf.EjecutarSQL(new object[] { "SELECT 1 WHERE 0" }, out _, out _));
+            servidor.Detener();
         }
 
         [Fact]
