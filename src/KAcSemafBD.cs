@@ -13,7 +13,7 @@ namespace KAcSemafBD
     [Guid("38DA51FF-5512-434E-AC5B-1E95564B8BF1")]
     public interface IKAcSemaf
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -45,7 +45,7 @@ namespace KAcSemafBD
         /// </summary>
         private object g_data_in, g_data_out;
         private string g_Txterror;
-        private string g_valueA, g_valueB;
+        private string g_host, g_port;
         /// <summary>
         /// Timeout and communication errors in methods that do not retry surface with this text,
         /// prefixed by the exception type name.
@@ -107,7 +107,7 @@ namespace KAcSemafBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -115,13 +115,13 @@ namespace KAcSemafBD
         /// <summary>
         /// The endpoint values are kept so InicializaServer can reconnect without the caller.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = (new ValreviaDiscovery.ServiceWrapper<ServiceReference.IKAcSemafWCF>(valueA, valueB)).Channel;
+            com = (new ValreviaDiscovery.ServiceWrapper<ServiceReference.IKAcSemafWCF>(host, port)).Channel;
             
         }
 
