@@ -137,21 +137,21 @@ namespace KAcSemafBD
                 CommandText = "";
             if (Params is DBNull )
                 Params = "";
-            object[] Params1;
+            object[] _Params;
             if( (Params is object[] && !( Params is DBNull)))
-                Params1 = (object[])Params;
+                _Params = (object[])Params;
             else
             {
-                Params1 = new object[1];
-                Params1[0] = Params;
+                _Params = new object[1];
+                _Params[0] = Params;
             }
             
 
             try
             {
-                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params1, ref OwnerData);
+                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _Params, ref OwnerData);
                 // The caller's Params is reset to "" after every call, and the service's returned
-                // Params1 is not copied back.
+                // _Params is not copied back.
                 Params = "";
                 return result;
             }
@@ -164,14 +164,14 @@ namespace KAcSemafBD
             {
                 InicializaServer();
 
-                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params1, ref OwnerData);
+                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _Params, ref OwnerData);
                 Params = "";
                 return result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params1, ref OwnerData);
+                var result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _Params, ref OwnerData);
                 Params = "";
                 return result;
             }
@@ -188,19 +188,19 @@ namespace KAcSemafBD
         /// </summary>
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] Params1;
+            object[] _Data;
             if( !(Data is DBNull ))
-                Params1 = (object[])Data;
+                _Data = (object[])Data;
             else
             {
-                Params1 = new object[1];
-                Params1[0] = "";
+                _Data = new object[1];
+                _Data[0] = "";
             }
             
 
             try
             {
-                return com.AS_DataRequest(ProviderName, Params1);
+                return com.AS_DataRequest(ProviderName, _Data);
             }
 
             catch (FaultException ex)
@@ -210,7 +210,7 @@ namespace KAcSemafBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, Params1);
+                return com.AS_DataRequest(ProviderName, _Data);
             }
             catch (TimeoutException ex)
             {
