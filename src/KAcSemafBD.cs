@@ -138,7 +138,7 @@ namespace KAcSemafBD
             if (Params is DBNull )
                 Params = "";
             object[] _Params;
-            if( (Params is object[] && !( Params is DBNull)))
+            if (Params is object[])
                 _Params = (object[])Params;
             else
             {
@@ -422,8 +422,7 @@ namespace KAcSemafBD
         {
             try
             {
-                DateTime result = com.BuscarFechaServidor();
-                return result;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -502,8 +501,7 @@ namespace KAcSemafBD
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
-                var result = com.GenerarRMT(_pDataIN);
-                return result;
+                return com.GenerarRMT(_pDataIN);
             }
             catch (FaultException ex)
             {
